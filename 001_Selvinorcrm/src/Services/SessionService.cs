@@ -147,8 +147,8 @@ public sealed class SessionService : IAsyncDisposable
 
         // Une présence « Appel » mémorisée dans les paramètres locaux repart en Disponible
         // à l'ouverture ; les autres sont restaurées telles quelles.
-        var presence = _settings.Current.Agent.LastPresence == AgentPresence.OnCall
-            ? AgentPresence.Available
+        var presence = _settings.Current.Agent.LastPresence == AgentPresence.EnAppel
+            ? AgentPresence.Disponible
             : _settings.Current.Agent.LastPresence;
         _state.Presence = presence;
         _state.PresenceAvantAppel = presence;
@@ -235,7 +235,7 @@ public sealed class SessionService : IAsyncDisposable
         _log.LogInformation("Déconnexion demandée. Pile : {Pile}", Environment.StackTrace);
         try
         {
-            await _telephony.PublierPresenceAsync(AgentPresence.Offline);
+            await _telephony.PublierPresenceAsync(AgentPresence.HorsLigne);
         }
         catch
         {

@@ -77,7 +77,7 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
     {
         var compte = new SipAccountSettings
         {
-            Pbx = sip.Pbx == "GRANDSTREAM_UCM" ? PbxKind.GrandstreamUcm : PbxKind.FreeSwitch,
+            Pbx = sip.Pbx == "GRANDSTREAM_UCM" ? PbxKind.GrandstreamUcm : PbxKind.Autre,
             Server = sip.Host,
             Port = sip.Port,
             Transport = sip.Transport switch
@@ -100,7 +100,7 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         catch (Exception ex)
         {
             _log.LogError(ex, "Démarrage du poste impossible");
-            _state.Sip = new SipEngineStatus(RegistrationState.Failed, ex.Message, DateTimeOffset.UtcNow);
+            _state.Sip = new SipEngineStatus(RegistrationState.Erreur, ex.Message, DateTimeOffset.UtcNow);
             return false;
         }
     }
@@ -120,8 +120,8 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         var presence = forcer ?? _state.Presence;
         var code = presence switch
         {
-            AgentPresence.Available => "AVAILABLE",
-            AgentPresence.OnCall => "ON_CALL",
+            AgentPresence.Disponible => "AVAILABLE",
+            AgentPresence.EnAppel => "ON_CALL",
             AgentPresence.Pause => "PAUSE",
             _ => "OFFLINE",
         };
@@ -166,7 +166,7 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         _state.NotifierAppel();
         AjusterPresence(call);
 
-        if (call.State != CallState.Ringing)
+        if (call.State != CallState.Sonne)
         {
             _sonnerie = null;
             _ring.Stop();
@@ -180,7 +180,7 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
             // fragment trop tardif ne laisse pas une dernière mesure dans le bandeau.
             _state.NiveauTx = 0;
             _state.NiveauRx = 0;
-            if (call.Direction == CallDirection.Inbound && call.AnsweredAt is null && call.State == CallState.Cancelled)
+            if (call.Direction == CallDirection.Entrant && call.AnsweredAt is null && call.State == CallState.Termine)
             {
                 _state.Manques++;
             }
@@ -189,22 +189,22 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
 
     private void AjusterPresence(CallSession call)
     {
-        if (call.State is CallState.Established or CallState.Held or CallState.Transferring)
+        if (call.State is CallState.EnLigne or CallState.EnGarde or CallState.Transfert)
         {
-            if (_state.Presence == AgentPresence.OnCall)
+            if (_state.Presence == AgentPresence.EnAppel)
             {
                 return;
             }
             _state.PresenceAvantAppel = _state.Presence;
-            _state.Presence = AgentPresence.OnCall;
+            _state.Presence = AgentPresence.EnAppel;
             PublierPresenceAsync();
             return;
         }
 
-        if (call.IsFinal && _state.Presence == AgentPresence.OnCall)
+        if (call.IsFinal && _state.Presence == AgentPresence.EnAppel)
         {
-            _state.Presence = _state.PresenceAvantAppel == AgentPresence.OnCall
-                ? AgentPresence.Available
+            _state.Presence = _state.PresenceAvantAppel == AgentPresence.EnAppel
+                ? AgentPresence.Disponible
                 : _state.PresenceAvantAppel;
             PublierPresenceAsync();
         }

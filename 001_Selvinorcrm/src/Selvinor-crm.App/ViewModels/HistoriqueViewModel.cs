@@ -36,8 +36,8 @@ public sealed partial class HistoriqueViewModel : ObservableObject
         {
             var records = await _history.RecentAsync();
             _tous = records.Select(r => new AppelLigne(r)).ToList();
-            TotalEntrants = _tous.Count(l => l.Appel.Direction == CallDirection.Incoming);
-            TotalSortants = _tous.Count(l => l.Appel.Direction == CallDirection.Outgoing);
+            TotalEntrants = _tous.Count(l => l.Appel.Direction == CallDirection.Entrant);
+            TotalSortants = _tous.Count(l => l.Appel.Direction == CallDirection.Sortant);
             TotalManques = _tous.Count(l => l.Manque);
             Appliquer();
         }
@@ -58,8 +58,8 @@ public sealed partial class HistoriqueViewModel : ObservableObject
         Appels.Clear();
         IEnumerable<AppelLigne> vue = Filtre switch
         {
-            "entrants" => _tous.Where(l => l.Appel.Direction == CallDirection.Incoming),
-            "sortants" => _tous.Where(l => l.Appel.Direction == CallDirection.Outgoing),
+            "entrants" => _tous.Where(l => l.Appel.Direction == CallDirection.Entrant),
+            "sortants" => _tous.Where(l => l.Appel.Direction == CallDirection.Sortant),
             "manques" => _tous.Where(l => l.Manque),
             _ => _tous
         };

@@ -31,31 +31,31 @@ public sealed class EtatLabel : IValueConverter
             CallState v => CallStateMachine.Label(v),
             CallDirection d => d switch
             {
-                CallDirection.Inbound => "Entrant",
-                CallDirection.Outbound => "Sortant",
+                CallDirection.Entrant => "Entrant",
+                CallDirection.Sortant => "Sortant",
                 _ => value.ToString() ?? "—",
             },
             AgentPresence pr => pr switch
             {
-                AgentPresence.Available => "Disponible",
-                AgentPresence.Busy => "En appel",
-                AgentPresence.Paused => "En pause",
-                AgentPresence.Offline => "Hors ligne",
+                AgentPresence.Disponible => "Disponible",
+                AgentPresence.EnAppel => "En appel",
+                AgentPresence.Pause => "En pause",
+                AgentPresence.HorsLigne => "Hors ligne",
                 _ => value.ToString() ?? "—",
             },
             RegistrationState r => r switch
             {
-                RegistrationState.Off => "Poste hors ligne",
-                RegistrationState.Connecting => "Connexion au central…",
-                RegistrationState.Registered => "Poste prêt",
-                RegistrationState.Error => "Poste en erreur",
+                RegistrationState.HorsLigne => "Poste hors ligne",
+                RegistrationState.Connexion => "Connexion au central…",
+                RegistrationState.Enregistre => "Poste prêt",
+                RegistrationState.Erreur => "Poste en erreur",
                 _ => value.ToString() ?? "—",
             },
             PbxKind k => k switch
             {
-                PbxKind.Tcx3cx => "3CX",
+                PbxKind.ThreeCx => "3CX",
                 PbxKind.GrandstreamUcm => "Grandstream UCM",
-                PbxKind.GenericSip => "Autre central SIP",
+                PbxKind.Autre => "Autre central SIP",
                 _ => value.ToString() ?? "—",
             },
             null => "—",
@@ -70,11 +70,11 @@ public sealed class EtatTon : IValueConverter
     public object Convert(object value, Type t, object p, CultureInfo c)
         => value switch
         {
-            CallState.Ringing => "danger",
-            CallState.Dialing or CallState.Ended or RegistrationState.Connecting or AgentPresence.Busy => "info",
-            CallState.Established or RegistrationState.Registered or AgentPresence.Available => "ok",
-            CallState.OnHold or AgentPresence.Paused => "alerte",
-            CallState.RegistrationFailed or RegistrationState.Error => "danger",
+            CallState.Sonne => "danger",
+            CallState.Appel or CallState.Termine or RegistrationState.Connexion or AgentPresence.EnAppel => "info",
+            CallState.EnLigne or RegistrationState.Enregistre or AgentPresence.Disponible => "ok",
+            CallState.EnGarde or AgentPresence.Pause => "alerte",
+            CallState.Echec or RegistrationState.Erreur => "danger",
             _ => "neutre",
         };
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();

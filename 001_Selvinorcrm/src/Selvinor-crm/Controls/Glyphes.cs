@@ -8,7 +8,7 @@ using Selvinor.Crm.Core.Models;
 public sealed class DirectionGlyph : IValueConverter
 {
     public object Convert(object value, Type t, object p, CultureInfo c)
-        => value is CallDirection d && d == CallDirection.Outbound ? "\uE8D3" : "\uE8D2";
+        => value is CallDirection d && d == CallDirection.Sortant ? "\uE8D3" : "\uE8D2";
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();
 }
 

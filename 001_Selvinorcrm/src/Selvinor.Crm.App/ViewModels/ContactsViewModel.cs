@@ -213,7 +213,7 @@ public sealed record AppelLigne(CallRecord Appel)
     public string Nom => Appel.RemoteName ?? "Inconnu";
 
     /// <summary>Entrant qui n'a pas ete pris.</summary>
-    public bool Manque => Appel.Direction == CallDirection.In && Appel.AnsweredAt is null;
+    public bool Manque => Appel.Direction == CallDirection.Entrant && Appel.AnsweredAt is null;
 
     /// <summary>Duree conversation au format MM:SS (ou H:MM:SS au-dela d'1 h).</summary>
     public string Duree => Appel.TalkTime is { } t
@@ -221,8 +221,8 @@ public sealed record AppelLigne(CallRecord Appel)
         : "—";
 
     /// <summary>Couleur semantique du numero dans la liste.</summary>
-    public string Ton => Manque ? "danger" : (Appel.FinalState == CallState.Failed ? "alerte" : "neutre");
+    public string Ton => Manque ? "danger" : (Appel.FinalState == CallState.Echec ? "alerte" : "neutre");
 
     /// <summary>Etat final en francais.</summary>
-    public string Etat => Manque ? "Manqué" : (Appel.FinalState == CallState.Failed ? "Échec" : "Terminé");
+    public string Etat => Manque ? "Manqué" : (Appel.FinalState == CallState.Echec ? "Échec" : "Terminé");
 }

@@ -362,8 +362,8 @@ public sealed partial class PosteViewModel : ObservableObject
         ChronoLibelle = a.AnsweredAt is null
             ? a.State switch
             {
-                CallState.Ringing => "en attente de décrochage",
-                CallState.Connected => "appel en cours",
+                CallState.Sonne => "en attente de décrochage",
+                CallState.Appel => "appel en cours",
                 _ => "sans réponse"
             }
             : a.IsFinal ? "durée de communication" : "communication";

@@ -21,15 +21,15 @@ public sealed class ApiCallHistoryRepository : ICallHistoryRepository
             new
             {
                 ClientCallId = r.ClientCallId,
-                Direction    = r.Direction == CallDirection.Outbound ? "OUTBOUND" : "INBOUND",
+                Direction    = r.Direction == CallDirection.Sortant ? "OUTBOUND" : "INBOUND",
                 RemoteNumber = r.RemoteNumber,
                 RemoteName   = r.RemoteName,
                 ContactId    = r.ContactId,
                 StartedAt    = r.StartedAt,
                 AnsweredAt   = r.AnsweredAt,
                 EndedAt      = r.EndedAt,
-                FinalState   = r.FinalState == CallState.Failed ? "FAILED"
-                              : (r.AnsweredAt is null && r.Direction == CallDirection.Inbound) ? "MISSED"
+                FinalState   = r.FinalState == CallState.Echec ? "FAILED"
+                              : (r.AnsweredAt is null && r.Direction == CallDirection.Entrant) ? "MISSED"
                               : "COMPLETED",
                 Outcome      = r.Outcome,
                 Notes        = r.Notes
@@ -46,14 +46,14 @@ public sealed class ApiCallHistoryRepository : ICallHistoryRepository
         {
             Id           = c.Id,
             ClientCallId = c.ClientCallId ?? string.Empty,
-            Direction    = c.Direction == "OUTBOUND" ? CallDirection.Outbound : CallDirection.Inbound,
+            Direction    = c.Direction == "OUTBOUND" ? CallDirection.Sortant : CallDirection.Entrant,
             RemoteNumber = c.RemoteNumber,
             RemoteName   = c.Contact?.FullName ?? c.RemoteName, // kisi varsa guncel adi; yoksa son bilinen isim
             ContactId    = c.ContactId,
             StartedAt    = c.StartedAt,
             AnsweredAt   = c.AnsweredAt,
             EndedAt      = c.EndedAt,
-            FinalState   = c.FinalState == "FAILED" ? CallState.Failed : CallState.Ended,
+            FinalState   = c.FinalState == "FAILED" ? CallState.Echec : CallState.Termine,
             Outcome      = c.Outcome,
             Notes        = c.Notes
         }).ToList();

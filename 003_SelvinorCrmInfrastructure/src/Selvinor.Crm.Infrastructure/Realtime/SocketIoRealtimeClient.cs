@@ -63,7 +63,7 @@ public sealed class SocketIoRealtimeClient(ILogger<SocketIoRealtimeClient>? log 
         _socket = socket;
         try
         {
-            await socket.ConnectAsync(ct);
+            await socket.ConnectAsync().WaitAsync(ct);
         }
         catch (Exception ex)
         {

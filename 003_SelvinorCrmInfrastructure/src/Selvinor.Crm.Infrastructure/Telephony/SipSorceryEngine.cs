@@ -64,7 +64,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
     private double _tx;
     private double _rx;
 
-    public SipEngineStatus Status { get; private set; } = new(RegistrationState.Off, null, DateTimeOffset.UtcNow);
+    public SipEngineStatus Status { get; private set; } = new(RegistrationState.HorsLigne, null, DateTimeOffset.UtcNow);
 
     public CallSession? CurrentCall { get; private set; }
 
@@ -76,7 +76,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
     public event EventHandler<CallSession?>? CallChanged;
 
-    public event EventHandler<(double Tx, double Rx)>? AudioLevel;
+    public event EventHandler<(double Micro, double HautParleur)>? AudioLevel;
 
     public SipSorceryEngine(ILogger<SipSorceryEngine>? log = null)
     {
@@ -96,7 +96,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         _audioSettings = audio;
         _cts = new CancellationTokenSource();
 
-        SetStatus(RegistrationState.Registering, $"Enregistrement de {account.Extension} sur {account.Server}…");
+        SetStatus(RegistrationState.Connexion, $"Enregistrement de {account.Extension} sur {account.Server}…");
 
         try
         {
@@ -105,11 +105,11 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
             _ua = new SIPUserAgent(_transport, null);
             _ua.OnIncomingCall += OnIncomingInvite;
-            _ua.OnCallHungup += _ => EndCall(CallState.Terminated, "Raccroché");
-            _ua.ServerCallCancelled += (_, _) => EndCall(CallState.Terminated, "Appel abandonné par l'appelant");
-            _ua.ServerCallRingTimeout += _ => EndCall(CallState.Terminated, "Sonnerie sans réponse");
-            _ua.ClientCallAnswered += (_, _) => TransitionCurrent(CallState.Connected);
-            _ua.ClientCallFailed += (_, reason, _) => EndCall(CallState.Failed, reason);
+            _ua.OnCallHungup += _ => EndCall(CallState.Termine, "Raccroché");
+            _ua.ServerCallCancelled += (_, _) => EndCall(CallState.Termine, "Appel abandonné par l'appelant");
+            _ua.ServerCallRingTimeout += _ => EndCall(CallState.Termine, "Sonnerie sans réponse");
+            _ua.ClientCallAnswered += (_, _) => TransitionCurrent(CallState.EnLigne);
+            _ua.ClientCallFailed += (_, reason, _) => EndCall(CallState.Echec, reason);
             _ua.RemotePutOnHold += () => SetRemoteHold(true);
             _ua.RemoteTookOffHold += () => SetRemoteHold(false);
 
@@ -126,7 +126,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         catch (Exception ex)
         {
             _log.LogError(ex, "Démarrage du moteur SIP impossible");
-            SetStatus(RegistrationState.Failed, ex.Message);
+            SetStatus(RegistrationState.Erreur, ex.Message);
             await StopAsync();
             throw;
         }
@@ -166,7 +166,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         _cts?.Dispose();
         _cts = null;
 
-        SetStatus(RegistrationState.Off, null);
+        SetStatus(RegistrationState.HorsLigne, null);
     }
 
     public async ValueTask DisposeAsync() => await StopAsync();
@@ -219,23 +219,23 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         _registration.RegistrationSuccessful += (_, _) =>
         {
             _lastRegistrationOk = DateTimeOffset.UtcNow;
-            SetStatus(RegistrationState.Registered, $"Poste {_account.Extension} enregistré sur {_account.Server}");
+            SetStatus(RegistrationState.Enregistre, $"Poste {_account.Extension} enregistré sur {_account.Server}");
         };
         _registration.RegistrationFailed += (_, resp, msg) =>
         {
             _lastFailure = DateTimeOffset.UtcNow;
-            SetStatus(RegistrationState.Failed, Describe(resp, msg));
+            SetStatus(RegistrationState.Erreur, Describe(resp, msg));
         };
         _registration.RegistrationTemporaryFailure += (_, resp, msg) =>
         {
             _lastFailure = DateTimeOffset.UtcNow;
-            SetStatus(RegistrationState.Registering, "Nouvelle tentative : " + Describe(resp, msg));
+            SetStatus(RegistrationState.Connexion, "Nouvelle tentative : " + Describe(resp, msg));
         };
         _registration.RegistrationRemoved += (_, _) =>
         {
             if (_cts is not null && !_cts.IsCancellationRequested)
             {
-                SetStatus(RegistrationState.Registering, "Enregistrement retiré par le central, reconnexion…");
+                SetStatus(RegistrationState.Connexion, "Enregistrement retiré par le central, reconnexion…");
             }
         };
 
@@ -348,8 +348,8 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
                 displayName = null;
             }
 
-            var session = new CallSession(CallDirection.Incoming, userUri, displayName?.Trim('"'));
-            session.Transition(CallState.Ringing);
+            var session = new CallSession(CallDirection.Entrant, userUri, displayName?.Trim('"'));
+            session.Transition(CallState.Sonne);
             CurrentCall = session;
         }
 
@@ -375,12 +375,12 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
             if (answered)
             {
-                TransitionCurrent(CallState.Connected);
+                TransitionCurrent(CallState.EnLigne);
             }
             else
             {
                 DisposeMedia();
-                EndCall(CallState.Failed, "Le décroché a échoué");
+                EndCall(CallState.Echec, "Le décroché a échoué");
             }
 
             return answered;
@@ -389,7 +389,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         {
             _log.LogError(ex, "Décroché impossible");
             DisposeMedia();
-            EndCall(CallState.Failed, ex.Message);
+            EndCall(CallState.Echec, ex.Message);
             return false;
         }
     }
@@ -412,7 +412,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
             _log.LogDebug(ex, "Refus non transmis");
         }
 
-        EndCall(CallState.Terminated, "Refusé");
+        EndCall(CallState.Termine, "Refusé");
     }
 
     // ------------------------------------------------------------------
@@ -425,8 +425,8 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         if (CurrentCall is { IsActive: true }) return null;
 
         var destination = number.Trim().Replace(" ", "").Replace("-", "");
-        var session = new CallSession(CallDirection.Outgoing, destination);
-        session.Transition(CallState.Dialing);
+        var session = new CallSession(CallDirection.Sortant, destination);
+        session.Transition(CallState.Appel);
 
         lock (_gate)
         {
@@ -446,14 +446,14 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
             if (!ok && session.IsActive)
             {
                 DisposeMedia();
-                EndCall(CallState.Failed, "Appel refusé ou sans réponse");
+                EndCall(CallState.Echec, "Appel refusé ou sans réponse");
             }
         }
         catch (Exception ex)
         {
             _log.LogError(ex, "Appel sortant impossible");
             DisposeMedia();
-            EndCall(CallState.Failed, ex.Message);
+            EndCall(CallState.Echec, ex.Message);
         }
 
         return session;
@@ -473,13 +473,13 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
         try
         {
-            if (call.State == CallState.Ringing)
+            if (call.State == CallState.Sonne)
             {
                 Reject();
                 return Task.CompletedTask;
             }
 
-            if (call.State == CallState.Dialing)
+            if (call.State == CallState.Appel)
             {
                 _ua?.Cancel();
             }
@@ -493,7 +493,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
             _log.LogWarning(ex, "Raccroché non transmis au central : la ligne est peut-être restée ouverte");
         }
 
-        EndCall(CallState.Terminated, "Raccroché");
+        EndCall(CallState.Termine, "Raccroché");
         return Task.CompletedTask;
     }
 
@@ -503,12 +503,12 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
     public async Task<bool> HoldAsync()
     {
-        if (_ua is null || CurrentCall?.State != CallState.Connected) return false;
+        if (_ua is null || CurrentCall?.State != CallState.EnLigne) return false;
 
         try
         {
             _ua.PutOnHold();
-            TransitionCurrent(CallState.OnHold);
+            TransitionCurrent(CallState.EnGarde);
             return true;
         }
         catch (Exception ex)
@@ -520,12 +520,12 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
     public async Task<bool> ResumeAsync()
     {
-        if (_ua is null || CurrentCall?.State != CallState.OnHold) return false;
+        if (_ua is null || CurrentCall?.State != CallState.EnGarde) return false;
 
         try
         {
             _ua.TakeOffHold();
-            TransitionCurrent(CallState.Connected);
+            TransitionCurrent(CallState.EnLigne);
             return true;
         }
         catch (Exception ex)
@@ -540,7 +540,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         if (_ua is null || CurrentCall is null || !CurrentCall.IsActive) return false;
 
         var previous = CurrentCall.State;
-        TransitionCurrent(CallState.Transferring);
+        TransitionCurrent(CallState.Transfert);
 
         try
         {
@@ -552,19 +552,19 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
             if (ok)
             {
-                EndCall(CallState.Terminated, $"Transféré vers {destination}");
+                EndCall(CallState.Termine, $"Transféré vers {destination}");
                 return true;
             }
 
             // Le transfert a échoué : la conversation avec l'appelant continue.
-            CurrentCall?.Transition(previous == CallState.OnHold ? CallState.OnHold : CallState.Connected);
+            CurrentCall?.Transition(previous == CallState.EnGarde ? CallState.EnGarde : CallState.EnLigne);
             CallChanged?.Invoke(this, CurrentCall);
             return false;
         }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Transfert impossible");
-            CurrentCall?.Transition(CallState.Connected);
+            CurrentCall?.Transition(CallState.EnLigne);
             if (CurrentCall is not null)
             {
                 CallChanged?.Invoke(this, CurrentCall);
@@ -580,7 +580,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
     public void SendDtmf(char digit)
     {
-        if (_ua is null || CurrentCall?.State != CallState.Connected) return;
+        if (_ua is null || CurrentCall?.State != CallState.EnLigne) return;
 
         // SIPSorcery (DtmfEvent) attend l'octet de l'événement : 0-9 pour les
         // chiffres, 10 pour « * » et 11 pour « # ».

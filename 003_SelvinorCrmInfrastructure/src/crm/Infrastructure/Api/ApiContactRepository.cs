@@ -55,10 +55,10 @@ public sealed class ApiContactRepository : IContactRepository
     private static CallRecord ToRecord(HistoryPayload h) => new()
     {
         Id = h.Id,
-        Direction = h.Direction == "OUTBOUND" ? CallDirection.Outbound : CallDirection.Inbound,
+        Direction = h.Direction == "OUTBOUND" ? CallDirection.Sortant : CallDirection.Entrant,
         StartedAt = h.StartedAt, AnsweredAt = h.AnsweredAt, EndedAt = h.EndedAt,
         FinalState = h.FinalState == "COMPLETED" || h.FinalState == "TRANSFERRED"
-            ? CallState.Ended : h.FinalState == "MISSED" ? CallState.Ended : CallState.Missed,
+            ? CallState.Termine : h.FinalState == "MISSED" ? CallState.Termine : CallState.Echec,
         Outcome = h.Outcome,
     };
 }

@@ -11,7 +11,7 @@ public sealed class CallSession
 
     public Guid Id { get; } = Guid.NewGuid();
 
-    public CallSession(CallDirection direction, string remoteNumber, string remoteName)
+    public CallSession(CallDirection direction, string remoteNumber, string? remoteName = null)
     {
         Direction = direction;
         RemoteNumber = remoteNumber;
@@ -24,7 +24,7 @@ public sealed class CallSession
     public CallDirection Direction { get; }
     public string RemoteNumber { get; }
     public string RemoteNumberNormalized { get; }
-    public string RemoteName { get; }
+    public string? RemoteName { get; }
     public DateTimeOffset StartedAt { get; }
     public DateTimeOffset? AnsweredAt { get; private set; }
     public DateTimeOffset? EndedAt { get; private set; }

@@ -9,7 +9,7 @@ public interface IRealtimeClient : IAsyncDisposable
     bool IsConnected { get; }
     event EventHandler<bool>? ConnectionChanged;
     /// <summary>La licence active a changé côté serveur.</summary>
-    event EventHandler<(string LicenceKey, string Plan)>? LicenceChanged;
+    event EventHandler<(string Status, string? Reason)>? LicenceChanged;
     /// <summary>Ce poste de travail a été déconnecté par une nouvelle session ailleurs.</summary>
     event EventHandler<string>? SessionRevoked;
 

@@ -25,7 +25,7 @@ public interface ISipEngine : IAsyncDisposable
     Task<bool> AnswerAsync();
     void Reject();
 
-    Task<CallSession> DialAsync(string number);
+    Task<CallSession?> DialAsync(string number);
     Task HangupAsync();
 
     Task<bool> HoldAsync();
