@@ -58,8 +58,8 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         _engine.AudioLevel += (_, lv) => _ui.BeginInvoke(
             System.Windows.Threading.DispatcherPriority.Background, () =>
             {
-                _state.NiveauTx = lv.Transmission;
-                _state.NiveauRx = lv.Reception;
+                _state.NiveauTx = lv.Micro;
+                _state.NiveauRx = lv.HautParleur;
             });
 
         // La présence est republiée toutes les 30 s tant que le poste est démarré.

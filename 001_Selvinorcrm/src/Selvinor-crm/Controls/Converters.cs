@@ -1,6 +1,7 @@
 namespace Selvinor.Crm.App.Converters;
 
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;

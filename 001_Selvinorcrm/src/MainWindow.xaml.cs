@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Selvinor.Crm.App;
+
+public partial class MainWindow : Window
+{
+    public MainWindow() => InitializeComponent();
+}
