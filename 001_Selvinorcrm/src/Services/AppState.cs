@@ -36,7 +36,12 @@ public sealed partial class AppState : ObservableObject
     public bool EnGarde => Appel?.State == CallState.EnGarde;
 
     /// <summary>L'appel courant a changé d'état sans changer d'instance : les vues se remettent à jour.</summary>
-    public void NotifierAppel() => AppelVersion++;
+    public void NotifierAppel()
+    {
+        AppelVersion++;
+        // Les liaisons qui passent par l'appel (son état, le muet) se relisent.
+        OnPropertyChanged(nameof(Appel));
+    }
 
     // ---------- Poste SIP ----------
     [ObservableProperty]

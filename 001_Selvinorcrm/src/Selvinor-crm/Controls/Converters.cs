@@ -153,6 +153,13 @@ public sealed class PhoneFormat : IValueConverter
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();
 }
 
+/// <summary>Plusieurs liaisons → un tableau : plusieurs éléments passés ensemble en paramètre de commande.</summary>
+public sealed class TableauDeValeurs : IMultiValueConverter
+{
+    public object Convert(object[] values, Type t, object p, CultureInfo c) => values.Clone();
+    public object[] ConvertBack(object v, Type[] t, object p, CultureInfo c) => throw new NotSupportedException();
+}
+
 public sealed class PositifToVis : IValueConverter
 {
     public object Convert(object value, Type t, object p, CultureInfo c)

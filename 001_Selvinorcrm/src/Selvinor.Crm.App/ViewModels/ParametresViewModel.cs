@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -14,6 +15,7 @@ public sealed partial class ParametresViewModel : ObservableObject
     private readonly IAudioDeviceService _audio;
     private readonly RingtonePlayer _ring;
     private readonly SessionService _session;
+    private IMicrophoneMonitor? _micro;
 
     [ObservableProperty] private string? _message;
     [ObservableProperty] private string _messageTon = "ok";
@@ -25,11 +27,14 @@ public sealed partial class ParametresViewModel : ObservableObject
     [ObservableProperty] private string _mdpTon = "ok";
     [ObservableProperty] private bool _sonnerieEnCours;
 
+    /// <summary>Niveau du micro choisi, 0 à 100, pour le VU-mètre.</summary>
+    [ObservableProperty] private double _niveauMicro;
+
     public ObservableCollection<AudioDevice> Entrees { get; } = new();
     public ObservableCollection<AudioDevice> Sorties { get; } = new();
 
     public ParametresViewModel(AppState state, ISettingsStore settings, IAudioDeviceService audio,
-        RingtonePlayer ring, SessionService session)
+        RingtonePlayer ring, SessionService session, IMicrophoneMonitor micro)
     {
         State = state;
         _settings = settings;
@@ -37,6 +42,8 @@ public sealed partial class ParametresViewModel : ObservableObject
         _ring = ring;
         _session = session;
         Recharger();
+        // Affecté après le premier chargement : le micro n'écoute que lorsque la page est affichée.
+        _micro = micro;
     }
 
     public AppState State { get; }
@@ -51,6 +58,24 @@ public sealed partial class ParametresViewModel : ObservableObject
         AnnulationEcho = s.Audio.EchoCancellation;
         Message = null;
         MdpMessage = null;
+        EcouterMicro();
+    }
+
+    partial void OnEntreeChanged(AudioDevice? value) => EcouterMicro();
+
+    /// <summary>Le niveau arrive sur le thread audio : il est remis au thread UI.</summary>
+    private void EcouterMicro()
+    {
+        if (_micro is null) return;
+        var ui = Application.Current.Dispatcher;
+        _micro.Start(Entree?.Index ?? -1, n => ui.BeginInvoke(() => NiveauMicro = Math.Round(n * 100)));
+    }
+
+    /// <summary>Coupe le VU-mètre quand l'agent quitte la page.</summary>
+    public void ArreterMicro()
+    {
+        _micro?.Stop();
+        NiveauMicro = 0;
     }
 
     [RelayCommand]

@@ -76,6 +76,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (cle == "historique") _historique.ChargerAsync();
         if (cle == "contacts") _contacts.ChargerAsync();
         if (cle == "parametres") _parametres.Recharger();
+        else _parametres.ArreterMicro();
         if (cle == "poste") State.Manques = 0;
     }
 
