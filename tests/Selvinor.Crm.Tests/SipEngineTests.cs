@@ -114,6 +114,12 @@ public class SipEngineTests
         engine.SendDtmf('a');
         Assert.Equal([(byte)1, (byte)11, (byte)10], loin.Dtmf);
 
+        loin.MettreEnGarde(true); // attente demandée par l'autre bout : l'état reste en ligne
+        Assert.True(appel.RemoteOnHold);
+        Assert.Equal(CallState.EnLigne, appel.State);
+        loin.MettreEnGarde(false);
+        Assert.False(appel.RemoteOnHold);
+
         engine.SetMute(true);
         Assert.True(appel.Muted);
         Assert.True(loin.MicroSuspendu);
