@@ -85,7 +85,7 @@ public sealed class SIPUserAgent
         else RemoteTookOffHold?.Invoke();
     }
 
-    public SIPServerUserAgent AcceptCall(SIPRequest request) => new(request.Appel!);
+    public SIPServerUserAgent AcceptCall(SIPRequest request) => request.Appel!.Invitation!;
 
     public Task<bool> Answer(SIPServerUserAgent uas, VoIPMediaSession media)
     {

@@ -10,10 +10,9 @@ namespace SIPSorcery.SIP;
 /// <summary>Un appel vu du central : ce que l'agent en a fait, et ce que l'autre bout peut y faire.</summary>
 public sealed class StandInCall
 {
-    internal StandInCall(SIPUserAgent agent, string extension, string correspondant)
+    internal StandInCall(SIPUserAgent agent, string correspondant)
     {
         Agent = agent;
-        Extension = extension;
         Correspondant = correspondant;
     }
 
@@ -21,7 +20,6 @@ public sealed class StandInCall
     internal SIPServerUserAgent? Invitation { get; set; }
     internal VoIPMediaSession? Media { get; set; }
 
-    public string Extension { get; }
     public string Correspondant { get; }
     public bool Decroche { get; internal set; }
     public SIPResponseStatusCodesEnum? Refus { get; internal set; }
@@ -37,15 +35,18 @@ public sealed class StandInCall
     public void Raccrocher()
     {
         Termine = true;
-        Agent.RaccrocheParLeCorrespondant(SIPRequest.GetRequest(SIPMethodsEnum.INVITE, new SIPURI(Correspondant, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp)));
+        Agent.RaccrocheParLeCorrespondant(RequeteDuCorrespondant());
     }
 
     /// <summary>L'appelant abandonne pendant que le poste sonne (CANCEL).</summary>
     public void Annuler()
     {
         Termine = true;
-        Agent.AnnuleParLeCorrespondant(Invitation!, SIPRequest.GetRequest(SIPMethodsEnum.INVITE, new SIPURI(Correspondant, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp)));
+        Agent.AnnuleParLeCorrespondant(Invitation!, RequeteDuCorrespondant());
     }
+
+    private SIPRequest RequeteDuCorrespondant() =>
+        SIPRequest.GetRequest(SIPMethodsEnum.INVITE, new SIPURI(Correspondant, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp));
 
     /// <summary>L'autre bout met en attente (true) ou reprend (false).</summary>
     public void MettreEnGarde(bool enGarde) => Agent.GardeDuCorrespondant(enGarde);
@@ -80,7 +81,7 @@ public static class StandInPbx
         }
 
         var agent = transport.Agents.Last();
-        var appel = Dernier = new StandInCall(agent, extension, numero);
+        var appel = Dernier = new StandInCall(agent, numero);
         var from = new SIPFromHeader(nom, new SIPURI(numero, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp));
         var invite = new SIPRequest(SIPMethodsEnum.INVITE, new SIPURI(extension, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp), new SIPHeader(from))
         {
@@ -91,16 +92,8 @@ public static class StandInPbx
         return appel;
     }
 
-    internal static StandInCall Composer(SIPUserAgent agent, string destination)
-    {
-        var extension = "";
-        lock (Gate)
-        {
-            foreach (var (ext, t) in Postes)
-                if (t.Agents.Contains(agent)) extension = ext;
-        }
-        return Dernier = new StandInCall(agent, extension, destination);
-    }
+    internal static StandInCall Composer(SIPUserAgent agent, string destination) =>
+        Dernier = new StandInCall(agent, destination);
 
     internal static bool EstEnregistre(SIPTransport transport)
     {

@@ -9,7 +9,6 @@ public sealed class WindowsAudioEndPoint(AudioEncoder encoder, int audioOutDevic
     bool disableSource = false, bool disableSink = false)
 {
     public bool EnPause { get; private set; }
-    public bool Ferme { get; private set; }
 
     public event Action<AudioSamplingRatesEnum, uint, short[]>? OnAudioSourceRawSample;
 
@@ -25,11 +24,7 @@ public sealed class WindowsAudioEndPoint(AudioEncoder encoder, int audioOutDevic
         return Task.CompletedTask;
     }
 
-    public Task CloseAudio()
-    {
-        Ferme = true;
-        return Task.CompletedTask;
-    }
+    public Task CloseAudio() => Task.CompletedTask;
 
     public Task CloseAudioSink() => Task.CompletedTask;
 
