@@ -124,6 +124,21 @@ public class ApiClientTests(StubApi stub)
     }
 
     [Fact]
+    public async Task Apres_une_connexion_sur_un_autre_poste_l_appel_suivant_leve_une_ApiException_401()
+    {
+        using var premier = Client();
+        await premier.LoginAsync("ACME", "marie.curie", "Bonjour-2026!", "POSTE-1", "1.0.0");
+        var perdue = false;
+        premier.SessionLost += (_, _) => perdue = true;
+        using var second = Client();
+        await second.LoginAsync("ACME", "marie.curie", "Bonjour-2026!", "POSTE-2", "1.0.0");
+
+        var ex = await Assert.ThrowsAsync<ApiException>(() => premier.PresenceAsync("AVAILABLE", null, "1.0.0"));
+        Assert.Equal(401, ex.Status);
+        Assert.True(perdue);
+    }
+
+    [Fact]
     public async Task Reprendre_avec_un_jeton_valide_rouvre_la_session()
     {
         using var premier = Client();

@@ -255,8 +255,8 @@ public sealed class SessionService : IAsyncDisposable
         {
             await OublierJetonAsync();
         }
-        _state.Effacer();
         MessageAuRetour = message;
+        _state.Effacer();
     }
 
     /// <summary>Motif affiché à l'écran de connexion après une coupure forcée ou une déconnexion.</summary>

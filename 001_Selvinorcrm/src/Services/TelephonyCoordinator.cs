@@ -140,13 +140,14 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         _journalise = null;
         _state.Appel = call;
         _state.NotifierAppel();
-        _state.Fiche = await ChercherFicheAsync(call);
+        _state.Fiche = null;
 
         _sonnerie = call;
         _ring.Start(_settings.Current.Audio.OutputDeviceIndex, _settings.Current.Audio.RingVolume);
 
         SurveillerFenetre();
         AfficherToastSiBesoin();
+        _state.Fiche = await ChercherFicheAsync(call);
     }
 
     private void OnCallChanged(CallSession call)

@@ -199,9 +199,11 @@ public sealed class ApiClient : IApiClient, IDisposable
 
         if (r.StatusCode == HttpStatusCode.Unauthorized && auth && retry && RefreshToken is not null)
         {
-            r.Dispose();
             if (await RefreshAsync(ct))
+            {
+                r.Dispose();
                 return await SendAsync(method, path, body, auth, retry: false, ct);
+            }
         }
         return r;
     }
