@@ -46,7 +46,7 @@ public sealed class StandInCall
     }
 
     private SIPRequest RequeteDuCorrespondant() =>
-        SIPRequest.GetRequest(SIPMethodsEnum.INVITE, new SIPURI(Correspondant, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp));
+        SIPRequest.GetRequest(SIPMethodsEnum.INVITE, StandInPbx.Adresse(Correspondant));
 
     /// <summary>L'autre bout met en attente (true) ou reprend (false).</summary>
     public void MettreEnGarde(bool enGarde) => Agent.GardeDuCorrespondant(enGarde);
@@ -82,8 +82,8 @@ public static class StandInPbx
 
         var agent = transport.Agents.Last();
         var appel = Dernier = new StandInCall(agent, numero);
-        var from = new SIPFromHeader(nom, new SIPURI(numero, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp));
-        var invite = new SIPRequest(SIPMethodsEnum.INVITE, new SIPURI(extension, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp), new SIPHeader(from))
+        var from = new SIPFromHeader(nom, Adresse(numero));
+        var invite = new SIPRequest(SIPMethodsEnum.INVITE, Adresse(extension), new SIPHeader(from))
         {
             Appel = appel,
         };
@@ -91,6 +91,10 @@ public static class StandInPbx
         agent.Recevoir(invite);
         return appel;
     }
+
+    /// <summary>L'adresse SIP d'un poste ou d'un numéro sur le central.</summary>
+    internal static SIPURI Adresse(string utilisateur) =>
+        new(utilisateur, "pbx", null, SIPSchemesEnum.sip, SIPProtocolsEnum.udp);
 
     internal static StandInCall Composer(SIPUserAgent agent, string destination) =>
         Dernier = new StandInCall(agent, destination);
