@@ -99,7 +99,7 @@ public sealed class CheminImage : IValueConverter
             source.CacheOption = BitmapCacheOption.OnLoad; // pas de verrou sur le fichier source
             source.UriSource = new Uri(chemin, UriKind.Absolute);
             source.EndInit();
-            source.Freeze();
+            if (!source.IsDownloading) source.Freeze(); // une image http(s) encore en téléchargement ne peut pas être figée
             return source;
         }
         catch { return null!; }
