@@ -12,8 +12,8 @@ namespace Selvinor.Crm.App.ViewModels;
 
 /// <summary>
 /// Poste téléphonique : clavier, appel en cours, fiche, antécédents, qualification.
-/// ML24/ML25/SO24 : raccrocher, muet, mise en garde, transfert.
-/// ML21/ML22 : fiche d'un appelant inconnu, qualification optionnelle.
+/// Raccrocher, muet, mise en garde, transfert.
+/// Fiche d'un appelant inconnu, qualification optionnelle.
 /// </summary>
 public sealed partial class PosteViewModel : ObservableObject
 {
@@ -39,13 +39,13 @@ public sealed partial class PosteViewModel : ObservableObject
     [ObservableProperty] private string _destination = string.Empty;
     [ObservableProperty] private string? _message;
 
-    /// <summary>La fiche contact illustre-t-elle l'appel ou reste-t-elle après la fin (ML12, G5) ?</summary>
+    /// <summary>La fiche contact illustre-t-elle l'appel ou reste-t-elle après la fin ?</summary>
     [ObservableProperty] private bool _ficheOuverte;
 
     /// <summary>Fiche contact liée à l'appel en cours (déjà en base).</summary>
     [ObservableProperty] private Contact? _contact;
 
-    /// <summary>Appelant non reconnu : fiche à créer à la volée (ML21).</summary>
+    /// <summary>Appelant non reconnu : fiche à créer à la volée.</summary>
     [ObservableProperty] private string _nouveauNom = string.Empty;
     [ObservableProperty] private string _nouvelleSociete = string.Empty;
 
@@ -74,10 +74,10 @@ public sealed partial class PosteViewModel : ObservableObject
 
     public bool AppelTermine => State.Appel is { IsFinal: true };
 
-    /// <summary>Appelant reconnu mais encore absent de la base : fiche à créer (ML21).</summary>
+    /// <summary>Appelant reconnu mais encore absent de la base : fiche à créer.</summary>
     public bool ContactInconnu => FicheOuverte && Contact is null;
 
-    /// <summary>Numéro affiché, ou « Numéro masqué » si l'appelant le cache (ML23).</summary>
+    /// <summary>Numéro affiché, ou « Numéro masqué » si l'appelant le cache.</summary>
     public string NumeroAffiche => State.Appel is { } a
         ? (a.IsAnonymous ? "Numéro masqué" : PhoneNumber.Format(a.RemoteNumber))
         : "—";
@@ -94,7 +94,7 @@ public sealed partial class PosteViewModel : ObservableObject
     {
         if (State.EnLigne || State.EnGarde)
         {
-            // SO17 : en communication, les touches de l'écran envoient des DTMF.
+            // En communication, les touches de l'écran envoient des DTMF.
             _telephony.Engine.SendDtmf(t[0]);
             return;
         }
@@ -142,11 +142,11 @@ public sealed partial class PosteViewModel : ObservableObject
     [RelayCommand]
     private void Refuser() => _telephony.Engine.Reject();
 
-    /// <summary>ML25 — Raccrocher.</summary>
+    /// <summary>Raccrocher.</summary>
     [RelayCommand]
     private async Task RaccrocherAsync() => await _telephony.Engine.HangupAsync();
 
-    /// <summary>ML24 — Couper/rétablir le micro.</summary>
+    /// <summary>Couper/rétablir le micro.</summary>
     [RelayCommand]
     private void BasculerMuet()
     {
@@ -154,7 +154,7 @@ public sealed partial class PosteViewModel : ObservableObject
         OnPropertyChanged(nameof(Muet));
     }
 
-    /// <summary>ML19 — Mettre en garde / reprendre.</summary>
+    /// <summary>Mettre en garde / reprendre.</summary>
     [RelayCommand]
     private async Task BasculerGardeAsync()
     {
@@ -168,11 +168,11 @@ public sealed partial class PosteViewModel : ObservableObject
         }
     }
 
-    /// <summary>ML15 — Afficher/masquer le panneau de transfert.</summary>
+    /// <summary>Afficher/masquer le panneau de transfert.</summary>
     [RelayCommand]
     private void OuvrirTransfert() => TransfertOuvert = !TransfertOuvert;
 
-    /// <summary>ML16 — Transfert aveugle vers un numéro ou une extension.</summary>
+    /// <summary>Transfert aveugle vers un numéro ou une extension.</summary>
     [RelayCommand]
     private async Task TransfererAsync()
     {
@@ -188,7 +188,7 @@ public sealed partial class PosteViewModel : ObservableObject
         Destination = string.Empty;
     }
 
-    /// <summary>ML21 — Créer la fiche d'un appelant inconnu, puis poursuivre sur la même fiche.</summary>
+    /// <summary>Créer la fiche d'un appelant inconnu, puis poursuivre sur la même fiche.</summary>
     [RelayCommand]
     private async Task CreerContactAsync()
     {
@@ -227,7 +227,7 @@ public sealed partial class PosteViewModel : ObservableObject
         OnPropertyChanged(nameof(NomAffiche));
     }
 
-    /// <summary>ML21/ML22 — Enregistrer la qualification (motif + notes), optionnelle.</summary>
+    /// <summary>Enregistrer la qualification (motif + notes), optionnelle.</summary>
     [RelayCommand]
     private async Task EnregistrerQualificationAsync()
     {
@@ -264,7 +264,7 @@ public sealed partial class PosteViewModel : ObservableObject
         }
     }
 
-    /// <summary>ML12/G5 — Clore la fiche : à l'initiative de l'utilisateur (jamais par le système).</summary>
+    /// <summary>Clore la fiche : à l'initiative de l'utilisateur (jamais par le système).</summary>
     [RelayCommand]
     private void CloreFiche()
     {
@@ -317,7 +317,7 @@ public sealed partial class PosteViewModel : ObservableObject
 
                 if (State.Appel is { IsFinal: true })
                 {
-                    // Plus de transfert possible sur un appel terminé (ML16, SO23).
+                    // Plus de transfert possible sur un appel terminé.
                     TransfertOuvert = false;
                 }
 

@@ -9,7 +9,7 @@ namespace Selvinor.Crm.App.ViewModels;
 
 /// <summary>
 /// ViewModel racine : un rail latéral replié ou déplié selon l'état choisi et une zone centrale
-/// qui affiche la page en cours. Le téléphone [O3.1] est la page d'accueil ; un appel qui sonne
+/// qui affiche la page en cours. Le téléphone est la page d'accueil ; un appel qui sonne
 /// y ramène l'agent.
 /// </summary>
 public sealed partial class ShellViewModel : ObservableObject
@@ -84,7 +84,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private void BasculerRail() => Replie = !Replie;
 
     /// <summary>
-    /// Demande à Velopack d'appliquer la mise à jour et de redémarrer [O11.1]. Si un appel est en
+    /// Demande à Velopack d'appliquer la mise à jour et de redémarrer. Si un appel est en
     /// cours, l'agent doit d'abord confirmer, car la ligne sera raccrochée.
     /// </summary>
     [RelayCommand]
@@ -154,7 +154,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private void OnStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Un appel qui sonne ramène sur le téléphone [O3.1].
+        // Un appel qui sonne ramène sur le téléphone.
         if (e.PropertyName is nameof(AppState.Appel) or nameof(AppState.AppelVersion)
             && State.Sonne && PageCle != "poste")
         {
