@@ -1,6 +1,6 @@
 namespace Selvinor.Crm.Core.Abstractions;
 
-/// <summary>Un périphérique audio, identifié par son index PortAudio.</summary>
+/// <summary>Un périphérique audio, identifié par son index NAudio.</summary>
 public sealed record AudioDevice(int Index, string Name, bool IsDefault);
 
 public interface IAudioDeviceService

@@ -8,8 +8,8 @@ namespace Selvinor.Crm.Core.Abstractions;
 /// </summary>
 public interface IMicrophoneMonitor : IDisposable
 {
-    /// <param name="deviceIndex">Index PortAudio ; -1 = défaut.</param>
-    /// <param name="niveau">Appelé ~25 fois/s depuis le thread PortAudio ; 0..1.</param>
+    /// <param name="deviceIndex">Index NAudio ; -1 = défaut.</param>
+    /// <param name="niveau">Appelé ~25 fois/s depuis le thread NAudio ; 0..1.</param>
     void Start(int deviceIndex, Action<double> niveau);
     void Stop();
 }

@@ -6,7 +6,7 @@ using Selvinor.Crm.Core.Models;
 namespace Selvinor.Crm.Infrastructure.Settings;
 
 /// <summary>
-/// Paramètres persistés dans %LOCALAPPDATA%\Solola-crm\settings.json. Écriture atomique (fichier temporaire puis déplacement) pour
+/// Paramètres persistés dans %LOCALAPPDATA%\Selvinor-crm\settings.json. Écriture atomique (fichier temporaire puis déplacement) pour
 /// ne jamais laisser de JSON tronqué.
 /// </summary>
 public sealed class JsonSettingsStore : ISettingsStore
