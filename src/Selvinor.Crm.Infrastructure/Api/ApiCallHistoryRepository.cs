@@ -5,8 +5,8 @@ using Selvinor.Crm.Core.Models;
 namespace Selvinor.Crm.Infrastructure.Api;
 
 /// <summary>
-/// Yapilan/gelen arama kayitlarinin merkezi sunucuya (desktop/calls) KAYDI.
-/// Call History bunun uzerinden okunur.
+/// Enregistrement des appels passés et reçus sur le serveur central (desktop/calls).
+/// Le journal des appels est lu par ce même canal.
 /// </summary>
 public sealed class ApiCallHistoryRepository : ICallHistoryRepository
 {
@@ -48,7 +48,7 @@ public sealed class ApiCallHistoryRepository : ICallHistoryRepository
             ClientCallId = c.ClientCallId ?? string.Empty,
             Direction    = c.Direction == "OUTBOUND" ? CallDirection.Sortant : CallDirection.Entrant,
             RemoteNumber = c.RemoteNumber,
-            RemoteName   = c.Contact?.FullName ?? c.RemoteName, // kisi varsa guncel adi; yoksa son bilinen isim
+            RemoteName   = c.Contact?.FullName ?? c.RemoteName, // nom actuel du contact s'il existe, sinon le dernier nom connu
             ContactId    = c.ContactId,
             StartedAt    = c.StartedAt,
             AnsweredAt   = c.AnsweredAt,

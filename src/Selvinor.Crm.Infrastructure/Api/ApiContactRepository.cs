@@ -5,7 +5,7 @@ using Selvinor.Crm.Core.Telephony;
 namespace Selvinor.Crm.Infrastructure.Api;
 
 /// <summary>
-/// Contact repository backed by the server API.
+/// Dépôt des contacts, servi par l'API du serveur.
 /// </summary>
 public sealed class ApiContactRepository : IContactRepository
 {

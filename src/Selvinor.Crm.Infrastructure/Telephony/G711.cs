@@ -1,7 +1,7 @@
 namespace Selvinor.Crm.Infrastructure.Telephony;
 
 /// <summary>
-/// G.711 mu-law / A-law decoding for level metering.
+/// Décodage G.711 (loi µ / loi A) pour la mesure des niveaux.
 /// </summary>
 internal static class G711
 {
@@ -12,7 +12,7 @@ internal static class G711
     {
         if (payload.Length == 0) return 0;
         var table = payloadType switch { 0 => MuLaw, 8 => ALaw, _ => null! };
-        if (table is null) return -1; // unsupported codec
+        if (table is null) return -1; // codec non pris en charge
         double sum = 0;
         foreach (byte b in payload)
         {
@@ -22,7 +22,7 @@ internal static class G711
         return Math.Clamp(Math.Sqrt(sum / payload.Length) * 3.0, 0, 1);
     }
 
-    /// <summary>Already-decoded PCM.</summary>
+    /// <summary>PCM déjà décodé.</summary>
     public static double RmsLevel(ReadOnlySpan<short> pcm)
     {
         if (pcm.Length == 0) return 0;
@@ -35,7 +35,7 @@ internal static class G711
         return Math.Clamp(Math.Sqrt(sum / pcm.Length) * 3.0, 0, 1);
     }
 
-    // ITU G.711 tables — standard reference values.
+    // Tables G.711 de l'UIT : valeurs de référence normalisées.
     private static short[] BuildMuLaw()
     {
         var t = new short[256];

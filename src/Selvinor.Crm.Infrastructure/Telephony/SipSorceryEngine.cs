@@ -59,7 +59,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
     private DateTimeOffset _lastRegistrationOk = DateTimeOffset.MinValue;
     private DateTimeOffset _lastFailure = DateTimeOffset.MinValue;
 
-    // --- Niveaux audio (échantillonnags à l'émission et à la réception) ---
+    // --- Niveaux audio (échantillonnages à l'émission et à la réception) ---
     private long _lastLevelTick;
     private double _tx;
     private double _rx;
