@@ -25,7 +25,7 @@ public partial class IncomingCallWindow : Window
         InitializeComponent();
 
         marque.Text = state.CompanyName.ToUpperInvariant();
-        numero.Text = call.IsAnonymous ? "Numéro masqué" : Selvinor.Crm.Core.Telephony.PhoneNumber.Format(call.RemoteNumber);
+        numero.Text = call.IsAnonymous ? "Numéro masqué" : PhoneNumber.Format(call.RemoteNumber);
 
         Rafraichir();
         state.PropertyChanged += OnStateChanged;

@@ -27,7 +27,7 @@ public sealed class SessionService : IAsyncDisposable
     private readonly UpdateService _updates;
     private readonly ILogger<SessionService> _log;
     private readonly System.Windows.Threading.DispatcherTimer _battement;
-    private readonly System.Windows.Threading.Dispatcher _ui = System.Windows.Application.Current.Dispatcher;
+    private readonly System.Windows.Threading.Dispatcher _ui = Application.Current.Dispatcher;
     private DateTimeOffset _graceJusqua = DateTimeOffset.MinValue;
 
     public SessionService(IApiClient api, IRealtimeClient realtime, ISettingsStore settings,

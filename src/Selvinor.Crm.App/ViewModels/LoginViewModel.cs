@@ -92,7 +92,7 @@ public sealed partial class LoginViewModel : ObservableObject
                 ? "Serveur injoignable. Vérifiez la liaison Internet du poste."
                 : ex.Message;
             // Jeton MFA expiré ou déjà consommé : retour à l'étape 1 obligatoire.
-            if (MfaRequis && ex.Status == 401 && ex.Message.Contains("recommencez", StringComparison.OrdinalIgnoreCase))
+            if (MfaRequis && ex.IsUnauthorized && ex.Message.Contains("recommencez", StringComparison.OrdinalIgnoreCase))
                 MfaToken = null;
         }
         catch (Exception ex)

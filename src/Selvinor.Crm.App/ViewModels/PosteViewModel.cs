@@ -296,7 +296,7 @@ public sealed partial class PosteViewModel : ObservableObject
             case nameof(AppState.Fiche):
                 Contact = State.Fiche?.Contact;
                 Antecedents.Clear();
-                foreach (var rec in State.Fiche?.History ?? Array.Empty<Core.Models.CallRecord>())
+                foreach (var rec in State.Fiche?.History ?? Array.Empty<CallRecord>())
                 {
                     Antecedents.Add(rec);
                 }
@@ -326,7 +326,7 @@ public sealed partial class PosteViewModel : ObservableObject
                     Numero = string.Empty;
                 }
 
-                ((IRelayCommand)AppelerCommand).NotifyCanExecuteChanged();
+                AppelerCommand.NotifyCanExecuteChanged();
                 RafraichirChrono();
                 OnPropertyChanged(nameof(AppelTermine));
                 OnPropertyChanged(nameof(NumeroAffiche));
@@ -337,7 +337,7 @@ public sealed partial class PosteViewModel : ObservableObject
 
             case nameof(AppState.Sip):
             case nameof(AppState.Blocage):
-                ((IRelayCommand)AppelerCommand).NotifyCanExecuteChanged();
+                AppelerCommand.NotifyCanExecuteChanged();
                 break;
 
             case nameof(AppState.Connecte):

@@ -279,5 +279,5 @@ public sealed class ApiClient : IApiClient, IDisposable
         ApiUser? User, ApiTenant? Tenant);
 
     private sealed record LicenceHeartbeat(string Status, DateTimeOffset? ExpiresAt, string? Token);
-    private sealed record ErrorPayload(System.Text.Json.JsonElement Message, string? Code, string? Status);
+    private sealed record ErrorPayload(JsonElement Message, string? Code, string? Status);
 }

@@ -11,7 +11,7 @@ internal static class G711
     public static double RmsLevel(ReadOnlySpan<byte> payload, int payloadType)
     {
         if (payload.Length == 0) return 0;
-        var table = payloadType switch { 0 => MuLaw, 8 => ALaw, _ => null! };
+        var table = payloadType switch { 0 => MuLaw, 8 => ALaw, _ => null };
         if (table is null) return -1; // codec non pris en charge
         double sum = 0;
         foreach (byte b in payload)

@@ -264,7 +264,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
     {
         if (resp is null) return string.IsNullOrWhiteSpace(msg) ? "Le central ne répond pas." : msg;
 
-        var label = resp.Status switch
+        return resp.Status switch
         {
             SIPResponseStatusCodesEnum.Unauthorised or
             SIPResponseStatusCodesEnum.Forbidden or
@@ -275,8 +275,6 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
             SIPResponseStatusCodesEnum.ServiceUnavailable => "Central indisponible (503).",
             _ => $"{(int)resp.Status} {resp.ReasonPhrase}"
         };
-
-        return label;
     }
 
     /// <summary>
@@ -674,7 +672,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
     }
 
     /// <summary>Paquet RTP reçu : mesure du niveau de réception.</summary>
-    private void OnRtpReceived(System.Net.IPEndPoint ep, SDPMediaTypesEnum media, RTPPacket packet)
+    private void OnRtpReceived(IPEndPoint ep, SDPMediaTypesEnum media, RTPPacket packet)
     {
         if (media != SDPMediaTypesEnum.audio) return;
 
