@@ -52,14 +52,14 @@ public partial class IncomingCallWindow : Window
         {
             nom.Text = string.IsNullOrWhiteSpace(contact.Company) ? contact.FullName : contact.FullName + " · " + contact.Company;
             var n = pop!.History.Count;
-            anteced.Text = n > 0 ? $"Correspondant connu · {n} appel{(n > 1 ? "s" : "")} précédent{(n > 1 ? "s" : "")}" : "Correspondant connu · premier appel";
-            if (contact.Flagged) anteced.Text += "\nSignalé : " + (contact.FlaggedReason ?? "motif non précisé");
+            antecedents.Text = n > 0 ? $"Correspondant connu · {n} appel{(n > 1 ? "s" : "")} précédent{(n > 1 ? "s" : "")}" : "Correspondant connu · premier appel";
+            if (contact.Flagged) antecedents.Text += "\nSignalé : " + (contact.FlaggedReason ?? "motif non précisé");
         }
         else
         {
             // Pas de contact : nom annoncé par l'appel, s'il y en a un.
             nom.Text = _call.RemoteName ?? string.Empty;
-            anteced.Text = pop is null ? "Recherche de la fiche…" : "Inconnu du CRM";
+            antecedents.Text = pop is null ? "Recherche de la fiche…" : "Inconnu du CRM";
         }
         nom.Visibility = string.IsNullOrEmpty(nom.Text) ? Visibility.Collapsed : Visibility.Visible;
     }

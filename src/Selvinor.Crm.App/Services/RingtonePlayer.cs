@@ -79,11 +79,11 @@ public sealed class RingtonePlayer : IDisposable
             for (var i = 0; i < n; i++)
             {
                 var t = _pos / (double)Rate;
-                var dans = t % 5.0;
+                var dansCycle = t % 5.0;
                 float s = 0f;
-                if (dans < 1.5)
+                if (dansCycle < 1.5)
                 {
-                    var enveloppe = (float)Math.Min(1d, Math.Min(dans / 0.02, (1.5 - dans) / 0.05));
+                    var enveloppe = (float)Math.Min(1d, Math.Min(dansCycle / 0.02, (1.5 - dansCycle) / 0.05));
                     var tonalite = Math.Sin(2 * Math.PI * 425.0 * t) + Math.Sin(2 * Math.PI * 440.0 * t);
                     s = enveloppe * _gain * 0.5f * (float)tonalite / 2f;
                 }

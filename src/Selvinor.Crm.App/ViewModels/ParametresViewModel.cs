@@ -120,15 +120,15 @@ public sealed partial class ParametresViewModel : ObservableObject
     private async Task ChangerMotDePasseAsync(object? boxes)
     {
         if (boxes is not object[] { Length: 3 } arr || arr[0] is not PasswordBox current ||
-            arr[1] is not PasswordBox nveau || arr[2] is not PasswordBox confirmation)
+            arr[1] is not PasswordBox nouveau || arr[2] is not PasswordBox confirmation)
             return;
         MdpMessage = null;
-        if (nveau.Password.Length < 10) { MdpTon = "danger"; MdpMessage = "Dix caractères minimum."; return; }
-        if (nveau.Password != confirmation.Password) { MdpTon = "danger"; MdpMessage = "Les deux saisies ne correspondent pas."; return; }
+        if (nouveau.Password.Length < 10) { MdpTon = "danger"; MdpMessage = "Dix caractères minimum."; return; }
+        if (nouveau.Password != confirmation.Password) { MdpTon = "danger"; MdpMessage = "Les deux saisies ne correspondent pas."; return; }
         try
         {
-            await _session.ChangerMotDePasseAsync(current.Password, nveau.Password);
-            current.Clear(); nveau.Clear(); confirmation.Clear();
+            await _session.ChangerMotDePasseAsync(current.Password, nouveau.Password);
+            current.Clear(); nouveau.Clear(); confirmation.Clear();
             MdpTon = "ok"; MdpMessage = "Mot de passe changé.";
         }
         catch (ApiException ex) { MdpTon = "danger"; MdpMessage = ex.Message; }
