@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Selvinor.Crm.Core.Models;
 using Selvinor.Crm.Core.Telephony;
@@ -121,6 +123,23 @@ public class ApiClientTests(StubApi stub)
         Assert.False(await api.ResumeAsync(jeton));
         Assert.True(perdue);
         Assert.False(api.HasSession);
+    }
+
+    [Fact]
+    public async Task Reprendre_sur_un_serveur_muet_rend_l_erreur_hors_ligne_au_bout_du_delai()
+    {
+        var muet = new TcpListener(IPAddress.Loopback, 0); // accepte la connexion, ne répond jamais
+        muet.Start();
+        try
+        {
+            using var api = new ApiClient($"http://localhost:{((IPEndPoint)muet.LocalEndpoint).Port}/api/v1");
+            var ex = await Assert.ThrowsAsync<ApiException>(() => api.ResumeAsync("jeton"));
+            Assert.Equal("OFFLINE", ex.Code);
+        }
+        finally
+        {
+            muet.Stop();
+        }
     }
 
     [Fact]

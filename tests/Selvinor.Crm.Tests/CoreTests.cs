@@ -9,6 +9,7 @@ public class CallStateMachineTests
     [InlineData(CallState.Aucun, CallState.Sonne, true)]
     [InlineData(CallState.Appel, CallState.EnLigne, true)]
     [InlineData(CallState.EnGarde, CallState.Transfert, true)]
+    [InlineData(CallState.Transfert, CallState.EnGarde, true)]
     [InlineData(CallState.Aucun, CallState.EnLigne, false)]
     [InlineData(CallState.Sonne, CallState.EnGarde, false)]
     [InlineData(CallState.Termine, CallState.EnLigne, false)]

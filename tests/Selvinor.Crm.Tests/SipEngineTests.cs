@@ -54,6 +54,17 @@ public class SipEngineTests
     }
 
     [Fact]
+    public async Task Un_demarrage_impossible_laisse_le_poste_en_erreur_avec_son_message()
+    {
+        await using var engine = new SipSorceryEngine();
+        var compte = new SipAccountSettings { Server = null!, Extension = "114" }; // amorçage sans hôte SIP
+        await Assert.ThrowsAsync<NullReferenceException>(() => engine.StartAsync(compte, "secret", new AudioSettings()));
+        Assert.Equal(RegistrationState.Erreur, engine.Status.State);
+        Assert.NotNull(engine.Status.Detail);
+        Assert.False(engine.IsRunning);
+    }
+
+    [Fact]
     public async Task Un_appel_entrant_sonne_avec_le_nom_de_l_appelant_puis_passe_en_ligne_au_decroche()
     {
         var engine = await DemarrerAsync("103");

@@ -18,7 +18,7 @@ public static class CallStateMachine
         [CallState.Appel] = [CallState.EnLigne, CallState.Termine, CallState.Echec],
         [CallState.EnLigne] = [CallState.EnGarde, CallState.Transfert, CallState.Termine, CallState.Echec],
         [CallState.EnGarde] = [CallState.EnLigne, CallState.Transfert, CallState.Termine, CallState.Echec],
-        [CallState.Transfert] = [CallState.EnLigne, CallState.Termine, CallState.Echec],
+        [CallState.Transfert] = [CallState.EnLigne, CallState.EnGarde, CallState.Termine, CallState.Echec],
         [CallState.Termine] = [],
         [CallState.Echec] = []
     };

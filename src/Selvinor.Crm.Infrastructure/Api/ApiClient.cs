@@ -225,6 +225,10 @@ public sealed class ApiClient : IApiClient, IDisposable
             {
                 throw new ApiException(0, "Serveur injoignable.", "OFFLINE");
             }
+            catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+            {
+                throw new ApiException(0, "Le serveur ne répond pas (délai dépassé).", "OFFLINE");
+            }
             using var h = sent;
             if (h.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {

@@ -126,8 +126,8 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         catch (Exception ex)
         {
             _log.LogError(ex, "Démarrage du moteur SIP impossible");
-            SetStatus(RegistrationState.Erreur, ex.Message);
             await StopAsync();
+            SetStatus(RegistrationState.Erreur, ex.Message);
             throw;
         }
     }
@@ -420,7 +420,6 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
     public async Task<CallSession?> DialAsync(string number)
     {
         if (_ua is null || _transport is null) return null;
-        if (CurrentCall is { IsActive: true }) return null;
 
         var destination = number.Trim().Replace(" ", "").Replace("-", "");
         var session = new CallSession(CallDirection.Sortant, destination);
@@ -428,6 +427,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
 
         lock (_gate)
         {
+            if (CurrentCall is { IsActive: true }) return null;
             CurrentCall = session;
         }
 
@@ -562,7 +562,7 @@ public sealed class SipSorceryEngine : ISipEngine, IAsyncDisposable
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Transfert impossible");
-            CurrentCall?.Transition(CallState.EnLigne);
+            CurrentCall?.Transition(previous == CallState.EnGarde ? CallState.EnGarde : CallState.EnLigne);
             if (CurrentCall is not null)
             {
                 CallChanged?.Invoke(this, CurrentCall);
