@@ -91,10 +91,10 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
             DisplayName = sip.DisplayName,
         };
 
-        _battementPresence.Start();
         try
         {
             await _engine.StartAsync(compte, sip.Password, _settings.Current.Audio);
+            _battementPresence.Start();
             return true;
         }
         catch (Exception ex)
@@ -147,7 +147,8 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
 
         SurveillerFenetre();
         AfficherToastSiBesoin();
-        _state.Fiche = await ChercherFicheAsync(call);
+        var fiche = await ChercherFicheAsync(call);
+        if (_state.Appel?.Id == call.Id) _state.Fiche = fiche;
     }
 
     private void OnCallChanged(CallSession call)
@@ -155,11 +156,12 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         if (_state.Appel is null || _state.Appel.Id != call.Id)
         {
             _state.Appel = call;
+            _state.Fiche = null;
             ChercherFicheAsync(call).ContinueWith(t =>
             {
                 if (t.IsCompletedSuccessfully)
                 {
-                    _ui.BeginInvoke(() => _state.Fiche = t.Result);
+                    _ui.BeginInvoke(() => { if (_state.Appel?.Id == call.Id) _state.Fiche = t.Result; });
                 }
             });
         }
@@ -234,7 +236,7 @@ public sealed partial class TelephonyCoordinator : IAsyncDisposable
         try
         {
             var record = call.ToRecord();
-            record.ContactId = _state.Fiche?.Contact?.Id;
+            record.ContactId = (_state.Fiche ?? await ChercherFicheAsync(call)).Contact?.Id;
             await _history.UpsertAsync(record);
             call.HistoryId = record.Id;
         }

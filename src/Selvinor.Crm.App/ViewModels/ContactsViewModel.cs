@@ -77,7 +77,9 @@ public sealed partial class ContactsViewModel : ObservableObject
             IReadOnlyList<Contact> page;
             try
             {
-                page = await _contacts.SearchAsync(Recherche);
+                var texte = Recherche;
+                page = await _contacts.SearchAsync(texte);
+                if (texte != Recherche) return; // une recherche plus récente fait foi
                 var selId = Selection?.Id;
                 Contacts.Clear();
                 foreach (var c in page) Contacts.Add(c);
